@@ -32,6 +32,7 @@ namespace SqlBackupManager
         public void ExportToFile(string filePath)
         {
             _exportOrImport = true;
+            LastError = null;
 
             try
             {
@@ -59,24 +60,21 @@ namespace SqlBackupManager
 
                     _cmd.ExecuteNonQuery();
 
-                    // LastError is never reset, so after one failure later successful runs no
-                    // longer raise the final 100 percent event.
                     if (LastError == null)
                     {
                         OnExportProgressChanged(new ExportProgressArgs() { Percent = 100 });
                     }
-
-                    // These cleanup steps run only on success; if ExecuteNonQuery throws, the
-                    // handler and flag stay attached to the connection.
-                    _cmd.Connection.Close();
-                    _cmd.Connection.InfoMessage -= Connection_InfoMessage;
-                    _cmd.Connection.FireInfoMessageEventOnUserErrors = false;
-                    
                 }
             }
             catch (Exception ex)
             {
                 LastError = ex;
+            }
+            finally
+            {
+                _cmd.Connection.Close();
+                _cmd.Connection.InfoMessage -= Connection_InfoMessage;
+                _cmd.Connection.FireInfoMessageEventOnUserErrors = false;
             }
         }
 
@@ -119,6 +117,7 @@ namespace SqlBackupManager
         public void ImportFromFile(string filePath)
         {
             _exportOrImport = false;
+            LastError = null;
 
             try
             {
@@ -140,21 +139,24 @@ namespace SqlBackupManager
                     {
                         OnImportProgressChanged(new ImportProgressArgs() { Percent = 100 });
                     }
-
-                    _cmd.Connection.Close();
-                    _cmd.Connection.InfoMessage -= Connection_InfoMessage;
-                    _cmd.Connection.FireInfoMessageEventOnUserErrors = false;
                 }
             }
             catch (Exception ex)
             {
                 LastError = ex;
             }
+            finally
+            {
+                _cmd.Connection.Close();
+                _cmd.Connection.InfoMessage -= Connection_InfoMessage;
+                _cmd.Connection.FireInfoMessageEventOnUserErrors = false;
+            }
         }
 
         public void ImportFromFileWithCopy(string filePath)
         {
             _exportOrImport = false;
+            LastError = null;
 
             try
             {
@@ -200,15 +202,17 @@ namespace SqlBackupManager
                     {
                         OnImportProgressChanged(new ImportProgressArgs() { Percent = 100 });
                     }
-
-                    _cmd.Connection.Close();
-                    _cmd.Connection.InfoMessage -= Connection_InfoMessage;
-                    _cmd.Connection.FireInfoMessageEventOnUserErrors = false;
                 }
             }
             catch (Exception ex)
             {
                 LastError = ex;
+            }
+            finally
+            {
+                _cmd.Connection.Close();
+                _cmd.Connection.InfoMessage -= Connection_InfoMessage;
+                _cmd.Connection.FireInfoMessageEventOnUserErrors = false;
             }
         }
 
