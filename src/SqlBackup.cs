@@ -53,10 +53,11 @@ namespace SqlBackupManager
                     _cmd.Connection.FireInfoMessageEventOnUserErrors = true;
                     _cmd.Connection.InfoMessage += Connection_InfoMessage;
 
-                    _cmd.CommandText = $@"BACKUP DATABASE {_cmd.Connection.Database} " +
+                    _cmd.CommandText = @"BACKUP DATABASE @database " +
                         @"TO DISK = @filePath WITH COPY_ONLY, STATS = 1;";
                     _cmd.Parameters.Clear();
                     _cmd.Parameters.AddWithValue("@filePath", filePath);
+                    _cmd.Parameters.AddWithValue("@database", _cmd.Connection.Database);
 
                     _cmd.ExecuteNonQuery();
 
@@ -128,10 +129,11 @@ namespace SqlBackupManager
 
                     // Switching to master first, because a database cannot be restored while the
                     // connection is using it.
-                    _cmd.CommandText = $"USE master; RESTORE DATABASE {_cmd.Connection.Database} " +
+                    _cmd.CommandText = "USE master; RESTORE DATABASE @database " +
                         @"FROM DISK = @filePath WITH STATS = 1;";
                     _cmd.Parameters.Clear();
                     _cmd.Parameters.AddWithValue("@filePath", filePath);
+                    _cmd.Parameters.AddWithValue("@database", _cmd.Connection.Database);
 
                     _cmd.ExecuteNonQuery();
 
@@ -169,19 +171,21 @@ namespace SqlBackupManager
                     _cmd.Parameters.Clear();
                     _cmd.Parameters.AddWithValue("@filePath", filePath);
                     var fileList = new List<string>();
+                    var folderList = new List<string>();
 
                     using (var reader = _cmd.ExecuteReader())
                     {
                         while (reader.Read())
                         {
                             fileList.Add(reader[0].ToString());
+                            folderList.Add(Path.GetDirectoryName(reader[1].ToString()));
                         }
                     }
 
                     _cmd.Connection.FireInfoMessageEventOnUserErrors = true;
                     _cmd.Connection.InfoMessage += Connection_InfoMessage;
 
-                    _cmd.CommandText = $"USE master; RESTORE DATABASE {_cmd.Connection.Database} " +
+                    _cmd.CommandText = "USE master; RESTORE DATABASE @database " +
                         @"FROM DISK = @filePath WITH";
 
                     _cmd.CommandText += " MOVE @dataFile to @dataTarget,";
@@ -190,11 +194,10 @@ namespace SqlBackupManager
                     // Assumes the first row is the data file and the second the log file; a backup
                     // with fewer than two files throws here and is caught below.
                     _cmd.Parameters.AddWithValue("@dataFile", fileList[0]);
-                    // MOVE targets are the database name and name plus "_ldf" as given, without
-                    // directory or extension.
-                    _cmd.Parameters.AddWithValue("@dataTarget", _cmd.Connection.Database);
+                    _cmd.Parameters.AddWithValue("@dataTarget", Path.Combine(folderList[0], $"{_cmd.Connection.Database}.mdf"));
                     _cmd.Parameters.AddWithValue("@logFile", fileList[1]);
-                    _cmd.Parameters.AddWithValue("@logTarget", $"{_cmd.Connection.Database}_ldf");
+                    _cmd.Parameters.AddWithValue("@logTarget", Path.Combine(folderList[1], $"{_cmd.Connection.Database}_log.ldf"));
+                    _cmd.Parameters.AddWithValue("@database", _cmd.Connection.Database);
 
                     _cmd.ExecuteNonQuery();
 

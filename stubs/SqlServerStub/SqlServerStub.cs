@@ -1,5 +1,5 @@
 // A stand-in for SQL Server: it speaks TDS 7.4 on 127.0.0.1 and serves only the statements that
-// SqlBackup sends, doing their work on the database folders under its data folder.
+// SqlBackup sends. Database D is the file D in its data folder, listing the paths of D's files.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -126,32 +126,33 @@ public class SqlServerStub
         }
 
         // The verb, the database, the backup file's parameter, MOVE's pairs and STATS.
-        var words = Regex.Match(statement, @"^(?:USE master; )?(BACKUP DATABASE|RESTORE DATABASE|RESTORE FILELIST)(?:ONLY)? (?:(\w+) )?(?:TO|FROM) DISK = (@\w+)(?: WITH (?:COPY_ONLY, )?(?:MOVE (@\w+) to (@\w+), )*STATS = (\d+))?;$");
+        var words = Regex.Match(statement, @"^(?:USE master; )?(BACKUP DATABASE|RESTORE DATABASE|RESTORE FILELIST)(?:ONLY)? (?:(@\w+) )?(?:TO|FROM) DISK = (@\w+)(?: WITH (?:COPY_ONLY, )?(?:MOVE (@\w+) to (@\w+), )*STATS = (\d+))?;$");
         if (!words.Success)
         {
             WriteMessage(50000, 16, "The SQL Server stand-in does not serve this statement.");
             return;
         }
         var verb = words.Groups[1].Value;
-        var folder = Path.Combine(_dataFolder, words.Groups[2].Value);
+        var database = parameters.GetValueOrDefault(words.Groups[2].Value, "");
+        var catalog = Path.Combine(_dataFolder, database);
         var path = parameters[words.Groups[3].Value];
         try
         {
             if (verb == "BACKUP DATABASE")
             {
-                if (!Directory.Exists(folder))
+                if (!File.Exists(catalog))
                 {
-                    WriteMessage(911, 16, $"Database '{words.Groups[2].Value}' does not exist.");
+                    WriteMessage(911, 16, $"Database '{database}' does not exist.");
                     WriteMessage(3013, 16, $"{verb} is terminating abnormally.");
                     return;
                 }
                 var set = new BinaryWriter(new MemoryStream());
-                var files = Directory.GetFiles(folder).OrderBy(file => file, StringComparer.Ordinal).ToList();
-                set.Write(files.Count);
+                var files = File.ReadAllLines(catalog);
+                set.Write(files.Length);
                 foreach (var file in files)
                 {
                     var bytes = File.ReadAllBytes(file);
-                    set.Write(Path.GetFileName(file));
+                    set.Write(file);
                     set.Write(bytes.Length);
                     set.Write(bytes);
                 }
@@ -181,13 +182,9 @@ public class SqlServerStub
             }
             var moves = words.Groups[4].Captures.Zip(words.Groups[5].Captures)
                 .ToDictionary(move => parameters[move.First.Value], move => parameters[move.Second.Value]);
-            if (Directory.Exists(folder))
-            {
-                Directory.Delete(folder, true);
-            }
-            Directory.CreateDirectory(folder);
-            var targets = backup.Select(file => (Path.Combine(folder, moves.GetValueOrDefault(Path.GetFileNameWithoutExtension(file.Path), file.Path)), file.Bytes));
+            var targets = backup.Select(file => (moves.GetValueOrDefault(Path.GetFileNameWithoutExtension(file.Path), file.Path), file.Bytes)).ToList();
             WriteWithStats(verb, targets, FileMode.Create, words.Groups[6].Value);
+            File.WriteAllLines(catalog, targets.Select(target => target.Item1));
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
         {

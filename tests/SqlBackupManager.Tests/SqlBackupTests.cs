@@ -15,11 +15,12 @@ public class SqlBackupTests
     public SqlBackupTests()
     {
         Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
-        Directory.CreateDirectory("Sales");
-        File.WriteAllText("Sales/Sales.mdf", "data");
-        File.WriteAllText("Sales/Sales_log.ldf", "log");
+        Directory.CreateDirectory("Data");
+        File.WriteAllText("Data/Sales.mdf", "data");
+        File.WriteAllText("Data/Sales_log.ldf", "log");
+        File.WriteAllText("Sales East", "Data/Sales.mdf\nData/Sales_log.ldf");
         _port = new SqlServerStub.SqlServerStub(0, ".").Port;
-        Run("Sales", backup => backup.ExportToFile("Sales.bak"));
+        Run("Sales East", backup => backup.ExportToFile("Sales.bak"));
     }
 
     private (List<string> Progress, List<Exception> Errors, Exception LastError) Run(string database, Action<SqlBackup> job)
@@ -42,45 +43,45 @@ public class SqlBackupTests
     [Fact]
     public void ExportToFileReplacesAnOlderBackup()
     {
-        File.WriteAllText("Sales/Sales.mdf", "newer");
+        File.WriteAllText("Data/Sales.mdf", "newer");
 
-        var export = Run("Sales", backup => backup.ExportToFile("Sales.bak"));
-        File.WriteAllText("Sales/Sales.mdf", "changed");
-        Run("Sales", backup => backup.ImportFromFile("Sales.bak"));
+        var export = Run("Sales East", backup => backup.ExportToFile("Sales.bak"));
+        File.WriteAllText("Data/Sales.mdf", "changed");
+        Run("Sales East", backup => backup.ImportFromFile("Sales.bak"));
 
         Assert.Null(export.LastError);
         Assert.Equal(Enumerable.Range(1, 100).Append(100).Select(p => $"export {p}"), export.Progress);
-        Assert.Equal("newer", File.ReadAllText("Sales/Sales.mdf"));
+        Assert.Equal("newer", File.ReadAllText("Data/Sales.mdf"));
     }
 
     [Fact]
     public void ImportFromFileRestoresTheBackedUpFiles()
     {
-        File.WriteAllText("Sales/Sales.mdf", "changed");
-        File.Delete("Sales/Sales_log.ldf");
+        File.WriteAllText("Data/Sales.mdf", "changed");
+        File.Delete("Data/Sales_log.ldf");
 
-        var import = Run("Sales", backup => backup.ImportFromFile("Sales.bak"));
+        var import = Run("Sales East", backup => backup.ImportFromFile("Sales.bak"));
 
         Assert.Equal(Enumerable.Range(1, 100).Append(100).Select(p => $"import {p}"), import.Progress);
-        Assert.Equal("data", File.ReadAllText("Sales/Sales.mdf"));
-        Assert.Equal("log", File.ReadAllText("Sales/Sales_log.ldf"));
+        Assert.Equal("data", File.ReadAllText("Data/Sales.mdf"));
+        Assert.Equal("log", File.ReadAllText("Data/Sales_log.ldf"));
     }
 
     [Fact]
     public void ImportFromFileWithCopyMovesTheFilesToTheDatabaseName()
     {
-        var import = Run("Archive", backup => backup.ImportFromFileWithCopy("Sales.bak"));
+        var import = Run("Sales Archive", backup => backup.ImportFromFileWithCopy("Sales.bak"));
 
         Assert.Null(import.LastError);
-        Assert.Equal("data", File.ReadAllText("Archive/Archive"));
-        Assert.Equal("log", File.ReadAllText("Archive/Archive_ldf"));
+        Assert.Equal("data", File.ReadAllText("Data/Sales Archive.mdf"));
+        Assert.Equal("log", File.ReadAllText("Data/Sales Archive_log.ldf"));
     }
 
     [Fact]
     public void ServerErrorsAreKeptWithoutTheFinalPercent()
     {
         var export = Run("Missing", backup => backup.ExportToFile("Missing.bak"));
-        var import = Run("Sales", backup => backup.ImportFromFile("Missing.bak"));
+        var import = Run("Sales East", backup => backup.ImportFromFile("Missing.bak"));
 
         foreach (var run in new[] { export, import })
         {
@@ -94,8 +95,8 @@ public class SqlBackupTests
     public void ImportFromFileWithCopyKeepsThrownErrors()
     {
         var missing = Run("Archive", backup => backup.ImportFromFileWithCopy("Missing.bak"));
-        File.Delete("Sales/Sales_log.ldf");
-        Run("Sales", backup => backup.ExportToFile("Sales.bak"));
+        File.WriteAllText("Sales East", "Data/Sales.mdf");
+        Run("Sales East", backup => backup.ExportToFile("Sales.bak"));
 
         var singleFile = Run("Archive", backup => backup.ImportFromFileWithCopy("Sales.bak"));
 
