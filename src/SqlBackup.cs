@@ -21,7 +21,7 @@ namespace SqlBackupManager
         /// True while exporting, false while importing; picks which progress event the shared
         /// handler raises.
         /// </summary>
-        private bool _exportOrImport;
+        private bool _exporting;
 
         public SqlBackup(SqlCommand cmd)
         {
@@ -31,7 +31,7 @@ namespace SqlBackupManager
 
         public void ExportToFile(string filePath)
         {
-            _exportOrImport = true;
+            _exporting = true;
             LastError = null;
 
             try
@@ -95,7 +95,7 @@ namespace SqlBackupManager
                 {
                     try
                     {
-                        if (_exportOrImport)
+                        if (_exporting)
                         {
                             // STATS messages begin with the percent, e.g. "42 percent processed."
                             // gives 42; other informational messages fail to parse and are dropped
@@ -117,7 +117,7 @@ namespace SqlBackupManager
 
         public void ImportFromFile(string filePath)
         {
-            _exportOrImport = false;
+            _exporting = false;
             LastError = null;
 
             try
@@ -157,7 +157,7 @@ namespace SqlBackupManager
 
         public void ImportFromFileWithCopy(string filePath)
         {
-            _exportOrImport = false;
+            _exporting = false;
             LastError = null;
 
             try
