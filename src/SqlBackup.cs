@@ -167,7 +167,7 @@ namespace SqlBackupManager
 
                     // FILELISTONLY returns one row per file in the backup; column 0 is the logical
                     // name.
-                    _cmd.CommandText = @"RESTORE FILELISTONLY " + @"FROM DISK = @filePath;";
+                    _cmd.CommandText = @"RESTORE FILELISTONLY FROM DISK = @filePath;";
                     _cmd.Parameters.Clear();
                     _cmd.Parameters.AddWithValue("@filePath", filePath);
                     var fileList = new List<string>();
