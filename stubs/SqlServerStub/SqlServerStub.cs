@@ -182,9 +182,9 @@ public class SqlServerStub
             }
             var moves = words.Groups[4].Captures.Zip(words.Groups[5].Captures)
                 .ToDictionary(move => parameters[move.First.Value], move => parameters[move.Second.Value]);
-            var targets = backup.Select(file => (moves.GetValueOrDefault(Path.GetFileNameWithoutExtension(file.Path), file.Path), file.Bytes)).ToList();
+            var targets = backup.Select(file => (Path: moves.GetValueOrDefault(Path.GetFileNameWithoutExtension(file.Path), file.Path), file.Bytes)).ToList();
             WriteWithStats(verb, targets, FileMode.Create, words.Groups[6].Value);
-            File.WriteAllLines(catalog, targets.Select(target => target.Item1));
+            File.WriteAllLines(catalog, targets.Select(target => target.Path));
         }
         catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
         {
